@@ -39,6 +39,7 @@ public sealed class BugReport
     /// <summary>Auszug aus dem Spiel-Log.</summary>
     public string? Log { get; set; }
     /// <summary>Herkunft des Logs.</summary>
+    [JsonPropertyName("logName")]
     public string? LogSource { get; set; }
     /// <summary>Bericht nach einem Absturz.</summary>
     public bool Crash { get; set; }

@@ -23,7 +23,7 @@ public static class BugLayout
     public const string KindIdea = "idea";
 
     /// <summary>Art eines Eintrags; nicht gesetzt = Fehlerbericht.</summary>
-    public static bool IsIdea(string kind) => kind == KindIdea;
+    public static bool IsIdea(string? kind) => kind == KindIdea;
 
     /// <summary>Datei eines Eintrags.</summary>
     public static string ReportPath(string id) => $"{Dir}/r-{id}.json";

@@ -102,7 +102,7 @@ public sealed class Site : IDisposable
         if (action == "mine") return new { ok = true, reports = Mine(report.Machine) };
         if (action != "submit") return new { ok = false, error = "bad_request" };
 
-        bool idea = BugLayout.IsIdea(report.Kind!);
+        bool idea = BugLayout.IsIdea(report.Kind);
         if (!(idea ? BugLayout.IdeaCategories : BugLayout.Categories).Contains(report.Category)
             || (!idea && string.IsNullOrWhiteSpace(report.Where))
             || report.Title.Trim().Length < 3 || report.Text.Trim().Length < 10)

@@ -17,8 +17,8 @@ public sealed class ReportTests
             "Tasten frei belegen können.", "0.1.0", null, null, default);
         Assert.Equal((BugSubmitResult.Ok, BugSubmitResult.Ok), (bug, idea));
 
-        var mine = await BugReportClient.MineAsync(cfg, default);
-        Assert.Equal(new[] { bugId, ideaId }, mine!.Select(r => r.Id));
+        var mine = (await BugReportClient.MineAsync(cfg, default))!;
+        Assert.Equal(new[] { bugId, ideaId }, mine.Select(r => r.Id));
         var stored = Json.Deserialize<BugReport>(File.ReadAllBytes(Path.Combine(site.SiteDir, BugLayout.ReportPath(bugId!))))!;
         Assert.Equal("Crash-1", stored.LogSource);
         Assert.Equal(0, BugReportClient.CountUnseen(mine));
@@ -26,8 +26,8 @@ public sealed class ReportTests
         var status = new BugStatusFile();
         status.Reports[bugId!] = new BugStatus { Status = "done", Reply = "Behoben", Updated = DateTimeOffset.UtcNow };
         File.WriteAllBytes(Path.Combine(site.SiteDir, BugLayout.StatusName), Json.Serialize(status));
-        mine = await BugReportClient.MineAsync(cfg, default);
-        var answered = mine!.Single(r => r.Id == bugId);
+        mine = (await BugReportClient.MineAsync(cfg, default))!;
+        var answered = mine.Single(r => r.Id == bugId);
         Assert.Equal(("done", "Behoben"), (answered.Status, answered.Reply));
         Assert.Equal(1, BugReportClient.CountUnseen(mine));
         BugReportClient.MarkSeen(mine);

@@ -23,17 +23,19 @@ public sealed class Site : IDisposable
     /// <summary>Serves siteDir on 127.0.0.1; port 0 takes a free one.</summary>
     public static Site Start(string siteDir, int port = 0)
     {
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
-        var site = new Site(siteDir, port);
+        var site = new Site(siteDir, port == 0 ? FreePort() : port);
         site._listener.Start();
         _ = site.AcceptAsync();
         return site;
+    }
+
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 
     public void Dispose() => _listener.Close();

@@ -52,27 +52,27 @@ public static class GameInstaller
         var old = LoadState();
         var unsure = files.Where(f => !(new FileInfo(f.Local) is { Exists: true } info && info.Length == f.File.Size
             && old?.Files.GetValueOrDefault(f.File.Path) == f.File.Sha256)).ToList();
-        var meter = new Meter(progress, "verify", unsure.Sum(f => f.File.Size));
+        var verify = new Meter(progress, "verify", unsure.Sum(f => f.File.Size));
         var stale = new List<(ManifestFile File, string Local)>();
         foreach (var (file, local) in unsure)
             if (new FileInfo(local) is not { Exists: true } info || info.Length != file.Size
-                || await FileHashing.Sha256Async(local, n => meter.Add(n), ct) != file.Sha256)
+                || await FileHashing.Sha256Async(local, n => verify.Add(n), ct) != file.Sha256)
                 stale.Add((file, local));
 
         // Blocks that the old version of a file already holds are copied, not downloaded.
         var held = new Dictionary<string, Dictionary<string, long>>();
         var withOld = stale.Where(s => s.File.Blocks is not null && File.Exists(s.Local)).ToList();
-        meter = new Meter(progress, "verify", withOld.Sum(s => new FileInfo(s.Local).Length));
+        var scan = new Meter(progress, "verify", withOld.Sum(s => new FileInfo(s.Local).Length));
         foreach (var (_, local) in withOld)
         {
             var offsets = held[local] = new Dictionary<string, long>();
-            await Cdc.ChunkFileAsync(local, n => meter.Add(n), ct, (offset, _, hash) => offsets.TryAdd(hash, offset));
+            await Cdc.ChunkFileAsync(local, n => scan.Add(n), ct, (offset, _, hash) => offsets.TryAdd(hash, offset));
         }
 
-        meter = new Meter(progress, "download", stale.Sum(s => s.File.Blocks is null ? s.File.Size
+        var download = new Meter(progress, "download", stale.Sum(s => s.File.Blocks is null ? s.File.Size
             : s.File.Blocks.Where(b => held.GetValueOrDefault(s.Local)?.ContainsKey(b.H) != true).Sum(b => (long)b.S)));
         await Parallel.ForEachAsync(stale, new ParallelOptions { MaxDegreeOfParallelism = cfg.ParallelDownloads, CancellationToken = ct },
-            (s, token) => new ValueTask(RebuildAsync(cfg, s.File, s.Local, held.GetValueOrDefault(s.Local), meter, token)));
+            (s, token) => new ValueTask(RebuildAsync(cfg, s.File, s.Local, held.GetValueOrDefault(s.Local), download, token)));
 
         var state = new InstalledState
         {

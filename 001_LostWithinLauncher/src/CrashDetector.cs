@@ -64,8 +64,9 @@ public static class CrashDetector
                 {
                     var ext = Path.GetExtension(path).ToLowerInvariant();
                     if (ext is not (".log" or ".xml" or ".runtime-xml" or ".txt")) continue;
-                    // The name is the crash folder's, not that of a single file.
-                    AppendFile(sb, path); name ??= Path.GetFileName(crashDir);
+                    // The name is the crash folder's, not that of a single file. A file that can't
+                    // be read (locked, removed) skips only itself.
+                    try { AppendFile(sb, path); name ??= Path.GetFileName(crashDir); } catch { }
                 }
             // Saved\Logs is used only when the crash folder gave no text or none exists, as with
             // detection by exit code alone.

@@ -108,6 +108,16 @@ public sealed class CrashDetectorTests : IDisposable
     }
 
     [Fact]
+    public void A_locked_crash_file_does_not_hide_the_others()
+    {
+        string dir = Saved("Crashes", "Crash-43");
+        File.WriteAllText(Path.Combine(dir, "horror.log"), "log text");
+        using var locked = new FileStream(Path.Combine(dir, "context.xml"), FileMode.Create, FileAccess.Write, FileShare.None);
+
+        Assert.EndsWith("log text\n", CrashDetector.Check(_start, 0)!.LogText);
+    }
+
+    [Fact]
     public void A_crash_exit_code_alone_takes_the_newest_log()
     {
         string logs = Saved("Logs");

@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace LostWithin.Launcher;
 
-public partial class App : System.Windows.Application
+public partial class App : Application
 {
     protected override void OnStartup(StartupEventArgs e)
     {

@@ -76,10 +76,10 @@ public static class BugReportClient
     }
 
     /// <summary>Local, per-machine record of which reports have been read.</summary>
-    static string SeenPath => System.IO.Path.Combine(LauncherConfig.DataDir, "bugreports.json");
+    static string SeenPath => Path.Combine(LauncherConfig.DataDir, "bugreports.json");
 
     /// <summary>How many of the reports are updated since this machine last opened them.</summary>
-    public static int CountUnseen(System.Collections.Generic.IEnumerable<MyBugReport> reports)
+    public static int CountUnseen(IEnumerable<MyBugReport> reports)
     {
         var seen = LoadSeen();
         // Reports with no Updated stamp never count. A report counts if it was never opened or if
@@ -88,16 +88,16 @@ public static class BugReportClient
             && (!seen.Seen.TryGetValue(r.Id, out var at) || at < updated));
     }
 
-    public static void MarkSeen(System.Collections.Generic.IEnumerable<MyBugReport> reports)
+    public static void MarkSeen(IEnumerable<MyBugReport> reports)
     {
         try
         {
             var seen = LoadSeen();
             foreach (MyBugReport r in reports)
                 if (r.Updated is { } updated) seen.Seen[r.Id] = updated;
-            System.IO.Directory.CreateDirectory(LauncherConfig.DataDir);
+            Directory.CreateDirectory(LauncherConfig.DataDir);
             // A failed write is swallowed; the reports just stay unseen.
-            System.IO.File.WriteAllBytes(SeenPath, LostWithin.Shared.Json.Serialize(seen));
+            File.WriteAllBytes(SeenPath, Json.Serialize(seen));
         }
         catch { }
     }
@@ -108,8 +108,8 @@ public static class BugReportClient
         {
             // A missing or unreadable file gives an empty map, so every report with an Updated
             // stamp counts as unseen.
-            if (System.IO.File.Exists(SeenPath))
-                return LostWithin.Shared.Json.Deserialize<SeenFile>(System.IO.File.ReadAllBytes(SeenPath)) ?? new SeenFile();
+            if (File.Exists(SeenPath))
+                return Json.Deserialize<SeenFile>(File.ReadAllBytes(SeenPath)) ?? new SeenFile();
         }
         catch { }
         return new SeenFile();
@@ -117,7 +117,7 @@ public static class BugReportClient
 
     sealed class SeenFile
     {
-        public System.Collections.Generic.Dictionary<string, DateTimeOffset> Seen { get; set; } = new();
+        public Dictionary<string, DateTimeOffset> Seen { get; set; } = new();
     }
 
     sealed class Response
@@ -136,10 +136,10 @@ public static class BugReportClient
     /// <summary>Load an image from disk, refusing files over <see cref="MaxSourceBytes"/>.</summary>
     public static BitmapSource LoadImage(string path)
     {
-        var info = new System.IO.FileInfo(path);
+        var info = new FileInfo(path);
         // Checked before decoding; the limit is 26,214,400 bytes.
         if (info.Length > MaxSourceBytes) throw new InvalidDataException("too large");
-        using var stream = System.IO.File.OpenRead(path);
+        using var stream = File.OpenRead(path);
         // OnLoad decodes everything now so the stream can close; Freeze lets the bitmap cross
         // threads.
         var f = BitmapFrame.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
@@ -174,7 +174,7 @@ public static class BugReportClient
         // Never upscales: 3840×2160 with maxEdge 1920 gives scale 0.5, so 1920×1080.
         double scale = Math.Min(1.0, (double)maxEdge / Math.Max(src.PixelWidth, src.PixelHeight));
         if (scale < 1)
-            work = new TransformedBitmap(src, new System.Windows.Media.ScaleTransform(scale, scale));
+            work = new TransformedBitmap(src, new ScaleTransform(scale, scale));
 
         // JPEG has no alpha, so anything other than plain BGR is converted first.
         if (work.Format != PixelFormats.Bgr24 && work.Format != PixelFormats.Bgr32)
@@ -182,7 +182,7 @@ public static class BugReportClient
 
         var enc = new JpegBitmapEncoder { QualityLevel = quality };
         enc.Frames.Add(BitmapFrame.Create(work));
-        using var ms = new System.IO.MemoryStream();
+        using var ms = new MemoryStream();
         enc.Save(ms);
         return ms.ToArray();
     }

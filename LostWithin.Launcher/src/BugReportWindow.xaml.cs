@@ -1,5 +1,6 @@
 using System.IO;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using LostWithin.Shared;
@@ -23,9 +24,9 @@ public partial class BugReportWindow : Window
     private bool IdeaMode => TabIdea.IsChecked == true || TabIdeaMine.IsChecked == true;
     private string Kind => IdeaMode ? "idea" : "bug";
     // مفتاح الترجمة يتبع التبويب/النوع
-    private string K(string suffix) => (IdeaMode ? "idea." : "bug.") + suffix;
+    private string ModeKey(string suffix) => (IdeaMode ? "idea." : "bug.") + suffix;
 
-    private System.Windows.Media.Imaging.BitmapSource? _image;
+    private BitmapSource? _image;
     private bool _sending;
     private string? _sendStatusKey;
     private List<MyBugReport>? _mine;
@@ -64,7 +65,7 @@ public partial class BugReportWindow : Window
         AttachLogBox.Visibility = crash.LogText is not null ? Visibility.Visible : Visibility.Collapsed;
         // The category chips were rebuilt for bug mode by the ApplyMode call just above, so the
         // crash chip exists here if the bug layout lists it.
-        foreach (var rb in CategoryPanel.Children.OfType<System.Windows.Controls.RadioButton>())
+        foreach (var rb in CategoryPanel.Children.OfType<RadioButton>())
             rb.IsChecked = (string)rb.Tag == "crash";
         // A title the player already typed is kept.
         if (TitleBox.Text.Length == 0) TitleBox.Text = Loc.T("bug.crash.defaultTitle");
@@ -99,12 +100,12 @@ public partial class BugReportWindow : Window
     {
         var idea = IdeaMode;
         BuildCategories();
-        CategoryLabel.Text = Loc.T(K("category"));
-        TitleLabel.Text = Loc.T(K("titleField"));
-        TextLabel.Text = Loc.T(K("text"));
-        TextTip.Text = Loc.T(K("text.tip"));
-        ImageLabel.Text = Loc.T(K("image"));
-        PrivacyText.Text = Loc.T(K("privacy"));
+        CategoryLabel.Text = Loc.T(ModeKey("category"));
+        TitleLabel.Text = Loc.T(ModeKey("titleField"));
+        TextLabel.Text = Loc.T(ModeKey("text"));
+        TextTip.Text = Loc.T(ModeKey("text.tip"));
+        ImageLabel.Text = Loc.T(ModeKey("image"));
+        PrivacyText.Text = Loc.T(ModeKey("privacy"));
         WherePanel.Visibility = idea ? Visibility.Collapsed : Visibility.Visible;
         // Collapsing the panel alone would leave the star column and the 16-pixel gap, so the
         // title box would still take only half the row.
@@ -125,14 +126,14 @@ public partial class BugReportWindow : Window
     {
         // The checked category survives a rebuild only if its id also exists in the new list.
         // Otherwise nothing is selected.
-        var current = CategoryPanel.Children.OfType<System.Windows.Controls.RadioButton>()
+        var current = CategoryPanel.Children.OfType<RadioButton>()
             .FirstOrDefault(r => r.IsChecked == true)?.Tag as string;
         CategoryPanel.Children.Clear();
         var cats = IdeaMode ? BugLayout.IdeaCategories : BugLayout.Categories;
         foreach (var id in cats)
         {
             // FindResource throws if no "Chip" style can be found.
-            var rb = new System.Windows.Controls.RadioButton { Style = (Style)FindResource("Chip") };
+            var rb = new RadioButton { Style = (Style)FindResource("Chip") };
             rb.Content = Loc.T("bug.cat." + id);
             rb.Tag = id;
             rb.IsChecked = id == current;
@@ -141,7 +142,7 @@ public partial class BugReportWindow : Window
     }
 
     private string? SelectedCategory =>
-        CategoryPanel.Children.OfType<System.Windows.Controls.RadioButton>()
+        CategoryPanel.Children.OfType<RadioButton>()
             .FirstOrDefault(r => r.IsChecked == true)?.Tag as string;
 
     private void ChooseImage_Click(object _, RoutedEventArgs e)
@@ -176,17 +177,17 @@ public partial class BugReportWindow : Window
         SetSendStatus("bug.image.noClipboard", ErrorBrush);
     }
 
-    private void DropZone_DragOver(object sender, System.Windows.DragEventArgs e)
+    private void DropZone_DragOver(object sender, DragEventArgs e)
     {
-        e.Effects = e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop)
-            ? System.Windows.DragDropEffects.Copy : System.Windows.DragDropEffects.None;
+        e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop)
+            ? DragDropEffects.Copy : DragDropEffects.None;
         e.Handled = true;
     }
 
-    private void DropZone_Drop(object sender, System.Windows.DragEventArgs e)
+    private void DropZone_Drop(object sender, DragEventArgs e)
     {
         // Only the first dropped file is used.
-        if (e.Data.GetData(System.Windows.DataFormats.FileDrop) is string[] { Length: > 0 } files)
+        if (e.Data.GetData(DataFormats.FileDrop) is string[] { Length: > 0 } files)
             LoadImageFile(files[0]);
     }
 
@@ -206,7 +207,7 @@ public partial class BugReportWindow : Window
         }
     }
 
-    private void SetImage(System.Windows.Media.Imaging.BitmapSource img)
+    private void SetImage(BitmapSource img)
     {
         if (!img.IsFrozen && img.CanFreeze) img.Freeze();   // آمن عبر الخيوط أثناء الإرسال
         _image = img;
@@ -247,12 +248,12 @@ public partial class BugReportWindow : Window
         var title = TitleBox.Text.Trim();
         var desc = DescBox.Text.Trim();
 
-        if (category is null) { SetSendStatus(K("err.category"), ErrorBrush); return; }
+        if (category is null) { SetSendStatus(ModeKey("err.category"), ErrorBrush); return; }
         // Only bug reports require a location. Ideas send an empty string.
         if (!idea && where.Length == 0) { SetSendStatus("bug.err.where", ErrorBrush); WhereBox.Focus(); return; }
         // Limits apply after trimming: at least 3 characters for the title and 10 for the text.
-        if (title.Length < 3) { SetSendStatus(K("err.title"), ErrorBrush); TitleBox.Focus(); return; }
-        if (desc.Length < 10) { SetSendStatus(K("err.text"), ErrorBrush); DescBox.Focus(); return; }
+        if (title.Length < 3) { SetSendStatus(ModeKey("err.title"), ErrorBrush); TitleBox.Focus(); return; }
+        if (desc.Length < 10) { SetSendStatus(ModeKey("err.text"), ErrorBrush); DescBox.Focus(); return; }
 
         // The `with` copy drops the log only from this request, so _crash still holds the log if
         // the send fails and the player retries.
@@ -277,7 +278,7 @@ public partial class BugReportWindow : Window
             }
             var result = await BugReportClient.SubmitAsync(_cfg, kind, category, where, title, desc,
                 _gameVersion, imageBytes, crash, _closing.Token);
-            switch (result.Item1)
+            switch (result.Result)
             {
                 case BugSubmitResult.Ok:
                     WhereBox.Clear();
@@ -285,7 +286,7 @@ public partial class BugReportWindow : Window
                     DescBox.Clear();
                     // Reuses the remove handler to reset the preview, button and hint together.
                     RemoveImage_Click(this, new RoutedEventArgs());
-                    BuildCategoriesClearSelection();
+                    ClearCategorySelection();
                     if (!idea)
                     {
                         _crash = null;   // أُرسل التقرير: لا ترسله ثانيةً
@@ -328,16 +329,16 @@ public partial class BugReportWindow : Window
         }
     }
 
-    private void BuildCategoriesClearSelection()
+    private void ClearCategorySelection()
     {
-        foreach (var rb in CategoryPanel.Children.OfType<System.Windows.Controls.RadioButton>())
+        foreach (var rb in CategoryPanel.Children.OfType<RadioButton>())
             rb.IsChecked = false;
     }
 
     private async Task LoadMineAsync()
     {
         // With a cached list already on screen, the loading text is not shown over it.
-        if (_mine is null) MineInfo.Text = Loc.T(K("mine.loading"));
+        if (_mine is null) MineInfo.Text = Loc.T(ModeKey("mine.loading"));
         var list = await BugReportClient.MineAsync(_cfg, _closing.Token);
         if (TabMine.IsChecked != true && TabIdeaMine.IsChecked != true) return;   // غادر التبويب أثناء الانتظار
         // Null means the server could not be reached. Any cached _mine is kept for the next visit.
@@ -354,7 +355,7 @@ public partial class BugReportWindow : Window
     {
         var idea = IdeaMode;
         var shown = list.Where(r => BugLayout.IsIdea(r.Kind) == idea).ToList();   // كل نوع في تبويبه
-        MineInfo.Text = shown.Count == 0 ? Loc.T(K("mine.none")) : Loc.T(K("mine.count"), shown.Count);
+        MineInfo.Text = shown.Count == 0 ? Loc.T(ModeKey("mine.none")) : Loc.T(ModeKey("mine.count"), shown.Count);
         MineList.ItemsSource = shown.Select(r => new MyReportVm(r)).ToList();
         // ShowMine also runs on a language change while the new-report page is open. Marking as
         // seen happens only when the list is actually visible.

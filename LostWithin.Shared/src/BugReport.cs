@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace LostWithin.Shared;
 
 /// <summary>
@@ -39,8 +37,7 @@ public sealed class BugReport
     /// <summary>Auszug aus dem Spiel-Log.</summary>
     public string? Log { get; set; }
     /// <summary>Herkunft des Logs.</summary>
-    [JsonPropertyName("logName")]
-    public string? LogSource { get; set; }
+    public string? LogName { get; set; }
     /// <summary>Bericht nach einem Absturz.</summary>
     public bool Crash { get; set; }
 }

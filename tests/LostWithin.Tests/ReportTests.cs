@@ -20,7 +20,7 @@ public sealed class ReportTests
         var mine = (await BugReportClient.MineAsync(cfg, default))!;
         Assert.Equal(new[] { bugId, ideaId }, mine.Select(r => r.Id));
         var stored = Json.Deserialize<BugReport>(File.ReadAllBytes(Path.Combine(site.SiteDir, BugLayout.ReportPath(bugId!))))!;
-        Assert.Equal("Crash-1", stored.LogSource);
+        Assert.Equal("Crash-1", stored.LogName);
         Assert.Equal(0, BugReportClient.CountUnseen(mine));
 
         var status = new BugStatusFile();

@@ -1,6 +1,3 @@
-using System.Net.Http;
-using System.Net.Http.Json;
-
 namespace LostWithin.Launcher;
 
 /// <summary>

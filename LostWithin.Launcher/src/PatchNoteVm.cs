@@ -1,22 +1,20 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
+using LostWithin.Shared;
 
 namespace LostWithin.Launcher;
 
 /// <summary>Eine Patchnotiz für die WPF-Bindung: Titel + Datum + aufbereitete Zeilen.</summary>
 public sealed class PatchNoteVm
 {
-    public PatchNoteVm(LostWithin.Shared.PatchNote n)
+    public PatchNoteVm(PatchNote n)
     {
         Version = "v" + n.Version;
         // UTC-Datum in lokale Zeit, dann übersetzte Schreibweise ("30. April 2026" / "April 30, 2026").
         Date  = n.Date.LocalDateTime.ToString(Loc.I.Lang == "de" ? "dd. MMMM yyyy" : "MMMM d, yyyy", Loc.I.Culture);
         // Titel/Zeilen je nach Sprache – mit Fallback auf die deutsche Fassung, falls die
         // englische noch nicht gepflegt ist.
-        Title = UseEnglish(n) && !string.IsNullOrWhiteSpace(n.TitleEn) ? n.TitleEn! : n.Title;
+        Title = UseEnglish(n) && !string.IsNullOrWhiteSpace(n.TitleEn) ? n.TitleEn : n.Title;
         // If LinesEn is empty, the German lines are shown, even when TitleEn is used.
-        Lines = ((UseEnglish(n) && n.LinesEn is { Count: > 0 }) ? n.LinesEn! : n.Lines)
+        Lines = ((UseEnglish(n) && n.LinesEn is { Count: > 0 }) ? n.LinesEn : n.Lines)
                   .Select(l => new PatchLineVm(l)).ToList();
     }
 
@@ -26,7 +24,7 @@ public sealed class PatchNoteVm
     /// English is used only when the language is "en" and at least one English field is filled.
     /// Title and lines still fall back to German each on its own.
     /// </summary>
-    private static bool UseEnglish(LostWithin.Shared.PatchNote n) => Loc.I.Lang == "en" && (!string.IsNullOrWhiteSpace(n.TitleEn) || (n.LinesEn is { Count: > 0 }));
+    private static bool UseEnglish(PatchNote n) => Loc.I.Lang == "en" && (!string.IsNullOrWhiteSpace(n.TitleEn) || (n.LinesEn is { Count: > 0 }));
     public string? Title { get; }
     public bool HasTitle => !string.IsNullOrWhiteSpace(Title);
     /// <summary>Zeilen, vorbereitet: Bindestrich-Aufzählungen erkennen (einrücken).</summary>
